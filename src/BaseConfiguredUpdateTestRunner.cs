@@ -718,9 +718,9 @@ namespace APIUpdater.ConfigurationValidator
                     // A System.ValueType constraint is written as "struct" and put first, since C#
                     // requires it to lead the list. The other type constraints follow.
                     var constraintsEnumeration =
-                        genericParameter.Constraints.Where(candidate => candidate.FullName == "System.ValueType").
+                        genericParameter.Constraints.Select(c => c.ConstraintType).Where(candidate => candidate.FullName == "System.ValueType").
                                          Select(_ => "struct").Concat(
-                                             genericParameter.Constraints.Where(
+                                             genericParameter.Constraints.Select(c => c.ConstraintType).Where(
                                                                  candidate =>
                                                                  candidate.FullName != "System.ValueType").Select(
                                                                  candidate =>
