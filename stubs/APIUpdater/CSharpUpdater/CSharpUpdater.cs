@@ -151,22 +151,14 @@ namespace CSharpUpdater
                     return null;
 
                 var symbol = model.GetSymbolInfo(expression).Symbol;
-                if (symbol is INamedTypeSymbol type)
-                {
-                    var spec = new TypeReferenceSpec(null, ILName(type.OriginalDefinition));
-                    var update = updater.config.TypesToReplace.FirstOrDefault(t => t.Source.Matches(spec));
-                    return update == null ? null : Replace(expression, update.Target.ToILQualifiedName().ILToSourceCodeName(), update);
-                }
-                if (symbol != null)
-                    return null;
+                var boundType = symbol is INamedTypeSymbol type ? new TypeReferenceSpec(null, ILName(type.OriginalDefinition)) : null;
+                var written = symbol == null ? WrittenName(expression) : null;
+                var update = updater.config.TypesToReplace.FirstOrDefault(t => boundType != null ? t.Source.Matches(boundType) : SourceCodeName(t.Source) == written);
+                if (update != null)
+                    return Replace(expression, update.Target.ToILQualifiedName().ILToSourceCodeName(), update);
 
-                var written = WrittenName(expression);
-                var move = updater.config.All.OfType<MoveToNamespaceConfig>().FirstOrDefault(m => SourceCodeName(m.Source) == written);
-                if (move != null)
-                    return Replace(expression, (move.Target + "." + move.Source.EntityName).ILToSourceCodeName(), move);
-
-                var writtenUpdate = updater.config.TypesToReplace.FirstOrDefault(t => SourceCodeName(t.Source) == written);
-                return writtenUpdate == null ? null : Replace(expression, writtenUpdate.Target.ToILQualifiedName().ILToSourceCodeName(), writtenUpdate);
+                var move = written == null ? null : updater.config.All.OfType<MoveToNamespaceConfig>().FirstOrDefault(m => SourceCodeName(m.Source) == written);
+                return move == null ? null : Replace(expression, (move.Target + "." + move.Source.EntityName).ILToSourceCodeName(), move);
             }
 
             /// <summary>
