@@ -99,9 +99,12 @@ namespace CSharpUpdater
 
             public override SyntaxNode Visit(SyntaxNode node)
             {
-                if (node is ExpressionSyntax expression)
+                // Names and member accesses are bound once, for both the type and the member rules.
+                if (node is NameSyntax || node is MemberAccessExpressionSyntax)
                 {
-                    var replacement = ReplaceType(expression) ?? ReplaceMember(expression);
+                    var expression = (ExpressionSyntax)node;
+                    var symbol = model.GetSymbolInfo(expression).Symbol;
+                    var replacement = ReplaceType(expression, symbol) ?? ReplaceMember(expression, symbol);
                     if (replacement != null)
                         return replacement;
                 }
@@ -145,12 +148,11 @@ namespace CSharpUpdater
             /// or that is written as its qualified name and binds to nothing, takes the new name;
             /// generic arguments stay.
             /// </summary>
-            private SyntaxNode ReplaceType(ExpressionSyntax expression)
+            private SyntaxNode ReplaceType(ExpressionSyntax expression, ISymbol symbol)
             {
-                if (!(expression is NameSyntax || expression is MemberAccessExpressionSyntax) || IsNameOfParent(expression) || expression is IdentifierNameSyntax { IsVar: true })
+                if (IsNameOfParent(expression) || expression is IdentifierNameSyntax { IsVar: true })
                     return null;
 
-                var symbol = model.GetSymbolInfo(expression).Symbol;
                 var boundType = symbol is INamedTypeSymbol type ? new TypeReferenceSpec(null, ILName(type.OriginalDefinition)) : null;
                 var written = symbol == null ? WrittenName(expression) : null;
                 var update = updater.config.TypesToReplace.FirstOrDefault(t => boundType != null ? t.Source.Matches(boundType) : SourceCodeName(t.Source) == written);
@@ -167,12 +169,11 @@ namespace CSharpUpdater
             /// where the receiver stays and the target is an extension method, its namespace is
             /// imported.
             /// </summary>
-            private SyntaxNode ReplaceMember(ExpressionSyntax expression)
+            private SyntaxNode ReplaceMember(ExpressionSyntax expression, ISymbol symbol)
             {
                 if (!(expression is SimpleNameSyntax || expression is MemberAccessExpressionSyntax))
                     return null;
 
-                var symbol = model.GetSymbolInfo(expression).Symbol;
                 var reducedFrom = (symbol as IMethodSymbol)?.ReducedFrom;
                 var spec = SpecOf(reducedFrom ?? symbol);
                 var rule = spec == null ? null : updater.config.MemberReferencesToReplace.FirstOrDefault(r => r.Source.Matches(spec));
