@@ -46,16 +46,19 @@ namespace APIUpdater.ConfigurationValidator
                 FileName = testName + ".cs"
             };
             // Console output from the updater is buffered, then replayed to the original output
-            // after the run.
+            // after the run, also when Update throws.
             var originalConsoleOut = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
-            // If Update throws, Console stays redirected to the buffer and the captured output is
-            // not replayed.
-            var result = updater.Update(new[] { file }, new UpdaterParameters("ApiUpdaterConfigurationValidation.dll", Array.Empty<string>(), assemblyReferences, null));
-            originalConsoleOut.Write(writer.ToString());
-            Console.SetOut(originalConsoleOut);
-            return result;
+            try
+            {
+                return updater.Update(new[] { file }, new UpdaterParameters("ApiUpdaterConfigurationValidation.dll", Array.Empty<string>(), assemblyReferences, null));
+            }
+            finally
+            {
+                originalConsoleOut.Write(writer.ToString());
+                Console.SetOut(originalConsoleOut);
+            }
         }
     }
 }

@@ -46,6 +46,7 @@ namespace APIUpdater.ConfigurationValidator
         APIUpdaterTestResult IUpdateStepConfigVisitor<APIUpdaterTestResult>.Visit(MoveToNamespaceConfig mtn)
         {
             var type = ResolveTypeByName(mtn.Updated.ToString());
+            if (type == null) return APIUpdaterTestResult.Failed($"Unable to run tests for updater config `{mtn}`.{Environment.NewLine}Failed to resolve type '{mtn.Updated.FullyQualifiedName}'");
 
             // A moved type is only checked when it is public, since the generated code lives
             // outside its assembly and can only name public types.
@@ -268,7 +269,7 @@ namespace APIUpdater.ConfigurationValidator
             if (!type.IsAbstract) return false;
             
             // Abstract types with internal abstract methods cannot be subclassed, so we can't test them
-            return type.Methods.Any(m => m.IsAbstract && !m.IsPublic);
+            return type.Methods.Any(m => m.IsAbstract && (m.IsAssembly || m.IsFamilyAndAssembly));
         }
 
         private void GetSourceForMemberTests(IMemberDefinition sourceMember, MemberReferenceReplacementConfig mrr, out string original, out string expected)
@@ -333,7 +334,7 @@ namespace APIUpdater.ConfigurationValidator
             expected = string.Format(replacementMemberTemplate,
                                      TypeNameFromILName(newType),
                                      targetInheritanceDetails.MemberAccessTargetType,
-                                     MemberReferenceAsStringOrDefaultValue(newMemberDefinition, mrr.Target.MemberName, "obj", isExtension),
+                                     MemberReferenceAsStringOrDefaultValue(newMemberDefinition, targetTypeCSharpType, "obj", isExtension),
                                      targetInheritanceDetails.BaseType,
                                      targetInheritanceDetails.AbstractMembersDummyImpl);
         }
@@ -502,7 +503,7 @@ namespace APIUpdater.ConfigurationValidator
             {
                 if (baseType.FullName == replacementMember.DeclaringType.FullName)
                     return original.DeclaringType;
-                baseType = baseType.Resolve().BaseType;
+                baseType = baseType.Resolve()?.BaseType;
             }
 
             // Extension methods are also called on the original type's receiver; otherwise the

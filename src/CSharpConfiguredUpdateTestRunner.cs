@@ -116,14 +116,14 @@ namespace APIUpdater.ConfigurationValidator
         protected override void OriginalAndExpectedUpdatedSourceForInstanceEvent(MemberReferenceReplacementConfig mrr, EventDefinition @event, out string source, out string expected)
         {
             var declaringType = TypeNameFromILName(@event.DeclaringType);
-            source = $@"class C {{ void M({TypeNameFromILName(@event.EventType)} func) {{ {declaringType}.{@event.Name} += func;}} }}";
-            expected = $@"class C {{ void M({TypeNameFromILName(@event.EventType)} func) {{ {declaringType}.{mrr.Target.MemberName} += func;}} }}";
+            source = $@"class C {{ void M({declaringType} obj, {TypeNameFromILName(@event.EventType)} func) {{ obj.{@event.Name} += func;}} }}";
+            expected = $@"class C {{ void M({declaringType} obj, {TypeNameFromILName(@event.EventType)} func) {{ obj.{mrr.Target.MemberName} += func;}} }}";
         }
 
         private static string GenericConstraints(Mono.Collections.Generic.Collection<GenericParameter> genericParameters)
         {
             // When no generic parameter carries a constraint, no where clause is emitted at all.
-            if (genericParameters.Any(gp => gp.HasReferenceTypeConstraint || gp.HasReferenceTypeConstraint || gp.Constraints.Any()) == false)
+            if (genericParameters.Any(gp => gp.HasReferenceTypeConstraint || gp.HasDefaultConstructorConstraint || gp.Constraints.Any()) == false)
             {
                 return string.Empty;
             }

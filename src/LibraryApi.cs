@@ -225,7 +225,7 @@ namespace APIUpdater.ConfigurationValidator
             var theOriginal = type;
             // Walks the whole inheritance chain, so indirect subclasses of the forbidden bases are
             // caught too.
-            while (type.BaseType != null)
+            while (type?.BaseType != null)
             {
                 var badBase = notAllowedBaseTypes.FirstOrDefault(candidate => candidate.Matches(type.BaseType.AsReferenceSpec()));
                 if (badBase != null)
@@ -234,8 +234,7 @@ namespace APIUpdater.ConfigurationValidator
                     return result;
                 }
 
-                // Resolve can return null when the base assembly cannot be found, which would
-                // throw at the next loop check.
+                // Resolve can return null when the base type cannot be found; the walk stops there.
                 type = type.BaseType.Resolve();
             }
             return null;

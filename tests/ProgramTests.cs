@@ -69,6 +69,26 @@ namespace Game
         }
 
         [Fact]
+        public void TypeWhoseBaseDoesNotResolveIsStillTested()
+        {
+            var library = TestAssemblies.Compile("Library", "namespace Library { public class Root { } }");
+            var game = TestAssemblies.Compile("Leaves", TestAssemblies.RuleAttributes + @"
+namespace Game
+{
+    [Rules.ReplacedBy(""Game.Branch"")] public class Leaf : Library.Root { }
+    public class Branch : Library.Root { [Rules.ReplacedBy(""Size"")] public int Length { get; set; } public int Size { get; set; } }
+}", library);
+            // The library is built again without the base type, so the base no longer resolves.
+            TestAssemblies.Compile("Library", "namespace Library { }");
+
+            var output = TestAssemblies.TestAllUpdates(out var passed, new[] { game }, new[] { library, TestAssemblies.UnityEngine.Value });
+
+            Assert.True(passed, output);
+            Assert.Contains("Auto Generated Tests (Failed: 0, Total: 2, Ignored 0):", output);
+            Assert.Contains("Base type validation (Failed: 0, Total: 1, Ignored 0):", output);
+        }
+
+        [Fact]
         public void BaseTypeValidationNeedsTheEngineAssembly()
         {
             var assembly = TestAssemblies.Compile("NoEngine", TestAssemblies.RuleAttributes + @"
