@@ -19,13 +19,13 @@ namespace APIUpdater.ConfigurationValidator
         }
 
         public APIUpdaterTestResult RunAndReportTestResult(IScriptUpdater updater, string source, string expected,
-            IUpdateStepConfig tbt, string testName)
+            IUpdateStepConfig config, string testName)
         {
             var updatedFiles = RunTest(updater, source, testName);
             // Zero updated files means no rule fired; more than one is also treated as a failure.
             if (updatedFiles.Count() != 1)
             {
-                return APIUpdaterTestResult.Failed($"No update applied for configuration:{Environment.NewLine}{tbt}")
+                return APIUpdaterTestResult.Failed($"No update applied for configuration:{Environment.NewLine}{config}")
                     .ForSources(source, string.Empty, expected);
             }
 

@@ -79,20 +79,19 @@ namespace APIUpdater.ConfigurationValidator
             // under test, {1} the base type, {2} a member access or default value, {3} generic
             // parameter names and {4} where-clauses.
             const string template = "class Test{3} : {1} {4} {{ System.Type Method() {{ return typeof({0}); }} }}";
-            const string membertemplate = "class Test{3} : {1} {4} {{ {0} Method({0} param) {{ {0} local = param; {0} member = {2}; return local; }} }}";
+            const string memberTemplate = "class Test{3} : {1} {4} {{ {0} Method({0} param) {{ {0} local = param; {0} member = {2}; return local; }} }}";
             // A static type can't be used as a parameter, local or base type, so it is only
             // referenced through typeof.
-            string template2 = originalType.IsStatic() ? template : membertemplate;
-            string templateWithGenerics = template2;
+            var templateForType = originalType.IsStatic() ? template : memberTemplate;
             var originalTypeCSharpIdentifier = TypeNameFromILName(tru.Source);
             var targetTypeCSharpIdentifier = TypeNameFromILName(tru.Target);
             // A sealed type can't be a base class, so "object" is used instead. Slot 2 keeps both
             // sources in step: it names the same usable member, or falls back to a cast default of
             // the type.
-            var original = string.Format(templateWithGenerics, originalTypeCSharpIdentifier, originalType.IsSealed ? "object" : originalTypeCSharpIdentifier, MemberReferenceAsStringOrDefaultValue(usableMember, originalTypeCSharpIdentifier, "param"), GenericArguments(originalType), GenericConstraints(originalType));
+            var original = string.Format(templateForType, originalTypeCSharpIdentifier, originalType.IsSealed ? "object" : originalTypeCSharpIdentifier, MemberReferenceAsStringOrDefaultValue(usableMember, originalTypeCSharpIdentifier, "param"), GenericArguments(originalType), GenericConstraints(originalType));
             // The generic arguments and constraints come from the target definition, so they can
             // differ from the original's if the type's generic signature changed.
-            var expected = string.Format(templateWithGenerics, targetTypeCSharpIdentifier, originalType.IsSealed ? "object" : targetTypeCSharpIdentifier, MemberReferenceAsStringOrDefaultValue(usableMember, targetTypeCSharpIdentifier, "param"), GenericArguments(targetType), GenericConstraints(targetType));
+            var expected = string.Format(templateForType, targetTypeCSharpIdentifier, originalType.IsSealed ? "object" : targetTypeCSharpIdentifier, MemberReferenceAsStringOrDefaultValue(usableMember, targetTypeCSharpIdentifier, "param"), GenericArguments(targetType), GenericConstraints(targetType));
 
             return testRunner.RunAndReportTestResult(UpdaterFor(this.config), original, expected, tru, "TypeReferenceReplacement_" + tru.Source.EntityName + "_" + tru.Target.EntityName);
         }
@@ -388,7 +387,7 @@ namespace APIUpdater.ConfigurationValidator
             foreach (var method in methodsThatAreNotWrapperMethodsForPropertiesOrEvents)
             {
                 // A non-void override needs a return statement to compile; default(T) is enough.
-                var returnstatement = (method.ReturnType == method.DeclaringType.Module.TypeSystem.Void)
+                var returnStatement = (method.ReturnType == method.DeclaringType.Module.TypeSystem.Void)
                     ? string.Empty
                     : "return default(" + CSharpTypeNameFrom(method.ReturnType) + ");";
                 var genericParams = method.HasGenericParameters
@@ -398,7 +397,7 @@ namespace APIUpdater.ConfigurationValidator
                     method.GetAccessibility() + " override " + CSharpTypeNameFrom(method.ReturnType) + " " + method.Name
                     + genericParams + "("
                     + string.Join(", ", method.Parameters.Select(p => CSharpTypeNameFrom(p.ParameterType) + " " + p.Name))
-                    + ") { " + returnstatement
+                    + ") { " + returnStatement
                     + " }");
             }
 
@@ -647,10 +646,9 @@ namespace APIUpdater.ConfigurationValidator
             return FindTargetMember(declaringType, mrr.Source, mrr.Target);
         }
 
-        private IMemberDefinition FindTargetMember(MethodSignatureChangeConfig mrr)
+        private IMemberDefinition FindTargetMember(MethodSignatureChangeConfig msc)
         {
-            var updatedDetails = mrr.Updated;
-            return FindTargetMember(mrr.Source.DeclaringType, mrr.Source, updatedDetails);
+            return FindTargetMember(msc.Source.DeclaringType, msc.Source, msc.Updated);
         }
 
         private IMemberDefinition FindTargetMember(TypeReferenceSpec declaringType, MemberReferenceSpec source, MemberReferenceSpec target)
@@ -665,14 +663,14 @@ namespace APIUpdater.ConfigurationValidator
             return FindMemberOnType(declaringType, source, target);
         }
 
-        private IMemberDefinition FindMemberOnType(TypeReferenceSpec dt, MemberReferenceSpec sourceMember, MemberReferenceSpec tbf)
+        private IMemberDefinition FindMemberOnType(TypeReferenceSpec declaringType, MemberReferenceSpec sourceMember, MemberReferenceSpec memberToFind)
         {
-            var leftHandTargetType = ResolveTypeByName(dt.ToILQualifiedName());
-            if (tbf.IsMethod)
+            var leftHandTargetType = ResolveTypeByName(declaringType.ToILQualifiedName());
+            if (memberToFind.IsMethod)
             {
                 // When the target keeps the original parameter list, each parameter type is mapped
                 // through any type replacement, because the updated method declares the new types.
-                if (tbf.HasSameParameterListAsOriginal())
+                if (memberToFind.HasSameParameterListAsOriginal())
                 {
                     var originalParameterTypes = new List<TypeReferenceSpec>();
                     foreach (var originalParamType in sourceMember.ParameterTypes)
@@ -685,19 +683,19 @@ namespace APIUpdater.ConfigurationValidator
                             originalParameterTypes.Add(originalParamType);
                     }
 
-                    tbf = new MemberReferenceSpec(tbf) { ParameterTypes = originalParameterTypes };
+                    memberToFind = new MemberReferenceSpec(memberToFind) { ParameterTypes = originalParameterTypes };
                 }
 
                 // SingleOrDefault throws if more than one overload matches the spec.
-                return leftHandTargetType.Methods.SingleOrDefault(m => tbf.Matches(m.AsReferenceSpec()));
+                return leftHandTargetType.Methods.SingleOrDefault(m => memberToFind.Matches(m.AsReferenceSpec()));
             }
 
 
             // Non-methods are looked up by name alone, trying events, then properties, then
             // fields.
-            return (IMemberDefinition) leftHandTargetType.Events.SingleOrDefault(p => tbf.MemberName == p.Name) ??
-                   (IMemberDefinition) leftHandTargetType.Properties.SingleOrDefault(p => tbf.MemberName == p.Name) ??
-                   leftHandTargetType.Fields.SingleOrDefault(f => tbf.MemberName == f.Name);
+            return (IMemberDefinition) leftHandTargetType.Events.SingleOrDefault(p => memberToFind.MemberName == p.Name) ??
+                   (IMemberDefinition) leftHandTargetType.Properties.SingleOrDefault(p => memberToFind.MemberName == p.Name) ??
+                   leftHandTargetType.Fields.SingleOrDefault(f => memberToFind.MemberName == f.Name);
         }
 
         private static string GenericConstraints(TypeDefinition t)
@@ -709,7 +707,7 @@ namespace APIUpdater.ConfigurationValidator
 
         protected static string GenericConstraintsFor(Mono.Collections.Generic.Collection<GenericParameter> genericParameters)
         {
-            var constraintdList = new StringBuilder();
+            var constraintList = new StringBuilder();
             foreach (var genericParameter in genericParameters)
             {
                 string constraints = null;
@@ -739,10 +737,10 @@ namespace APIUpdater.ConfigurationValidator
                 // Parameters without any constraint produce no where-clause.
                 if (constraints == null) continue;
 
-                constraintdList.Append(" where " + genericParameter.Name + " : " + constraints);
+                constraintList.Append(" where " + genericParameter.Name + " : " + constraints);
             }
 
-            var s = constraintdList.ToString();
+            var s = constraintList.ToString();
             return s;
         }
 

@@ -16,10 +16,10 @@ namespace APIUpdater.ConfigurationValidator
 {
     public static class UpdateTester
     {
-        public static IList<AssemblyDefinition> ReadAssemblies(IEnumerable<string> assemblyPaths, IList<AssemblyDefinition> potentiallyReferencedAssemblyPath)
+        public static IList<AssemblyDefinition> ReadAssemblies(IEnumerable<string> assemblyPaths, IList<AssemblyDefinition> potentiallyReferencedAssemblies)
         {
             var allAssemblies = new Dictionary<string, AssemblyDefinition>();
-            foreach (var referencedAssembly in potentiallyReferencedAssemblyPath)
+            foreach (var referencedAssembly in potentiallyReferencedAssemblies)
             {
                 if (!allAssemblies.ContainsKey(referencedAssembly.FullName))
                     allAssemblies[referencedAssembly.FullName] = referencedAssembly;
@@ -161,10 +161,10 @@ namespace APIUpdater.ConfigurationValidator
 
         }
 
-        public static BaseTypeValidationResult ValidateBaseTypes(IEnumerable<string> assemblyPathsToTest, string unityEngineAssemblyPath, IList<AssemblyDefinition> potentiallyReferencedAssemblyPath, Dictionary<IEntityReference, string>  whitelist = null, string typeToTest = null)
+        public static BaseTypeValidationResult ValidateBaseTypes(IEnumerable<string> assemblyPathsToTest, string unityEngineAssemblyPath, IList<AssemblyDefinition> potentiallyReferencedAssemblies, Dictionary<IEntityReference, string>  whitelist = null, string typeToTest = null)
         {
             var unityEngineAssembly = ReadAssemblies(new[] {unityEngineAssemblyPath}, new List<AssemblyDefinition>()).First();
-            return ValidateBaseTypes(assemblyPathsToTest, unityEngineAssembly, potentiallyReferencedAssemblyPath, whitelist, typeToTest);
+            return ValidateBaseTypes(assemblyPathsToTest, unityEngineAssembly, potentiallyReferencedAssemblies, whitelist, typeToTest);
         }
 
 
@@ -172,11 +172,11 @@ namespace APIUpdater.ConfigurationValidator
         /// Total counts every type replacement in the tested assemblies, including whitelisted ones
         /// and those never checked because no type matched or typeToTest filtered them out.
         /// </summary>
-        public static BaseTypeValidationResult ValidateBaseTypes(IEnumerable<string> assemblyPathsToTest, AssemblyDefinition unityEngineAssembly, IList<AssemblyDefinition> potentiallyReferencedAssemblyPath, Dictionary<IEntityReference, string> whitelist =null, string typeToTest = null)
+        public static BaseTypeValidationResult ValidateBaseTypes(IEnumerable<string> assemblyPathsToTest, AssemblyDefinition unityEngineAssembly, IList<AssemblyDefinition> potentiallyReferencedAssemblies, Dictionary<IEntityReference, string> whitelist =null, string typeToTest = null)
         {
             
             var notAllowedBaseTypes = FindNotAllowedBaseTypes(unityEngineAssembly);
-            var assembliesToTest = ReadAssemblies(assemblyPathsToTest, potentiallyReferencedAssemblyPath);
+            var assembliesToTest = ReadAssemblies(assemblyPathsToTest, potentiallyReferencedAssemblies);
 
             var total = 0;
             var whitelisted = 0;
@@ -186,18 +186,18 @@ namespace APIUpdater.ConfigurationValidator
                 var typesFromAssembly = assemblyUnderConfiguration.MainModule.GetAllTypes().ToArray();
                 var configToTest = CollectUpdateConfigsFrom(assemblyUnderConfiguration);
                 total += configToTest.TypesToReplace.Count;
-                foreach (var typeReplecement in configToTest.TypesToReplace)
+                foreach (var typeReplacement in configToTest.TypesToReplace)
                 {
                     string reason ;
                     // Whitelist lookup is by key equality on the source reference, not by the
                     // Matches used elsewhere.
                     if (whitelist != null &&
-                        whitelist.TryGetValue(typeReplecement.Source, out reason))
+                        whitelist.TryGetValue(typeReplacement.Source, out reason))
                     {
                         whitelisted++;
                         continue;
                     }
-                    var cecilTypeDefinition = FindCecilTypeFor(typesFromAssembly, typeReplecement);
+                    var cecilTypeDefinition = FindCecilTypeFor(typesFromAssembly, typeReplacement);
                     // Replacements whose source names a type outside the tested assembly are
                     // skipped silently. A non-null typeToTest compares against the simple name
                     // only.
@@ -205,7 +205,7 @@ namespace APIUpdater.ConfigurationValidator
                     if (!testThisType)
                         continue;
 
-                    var failureMessage = ValidateUpdatedTypeBaseType(cecilTypeDefinition, typeReplecement, notAllowedBaseTypes);
+                    var failureMessage = ValidateUpdatedTypeBaseType(cecilTypeDefinition, typeReplacement, notAllowedBaseTypes);
                     if (failureMessage != null)
                         failures.Add(failureMessage);
                 }
@@ -214,13 +214,13 @@ namespace APIUpdater.ConfigurationValidator
             return new BaseTypeValidationResult(failures, total, whitelisted);
         }
 
-        private static TypeDefinition FindCecilTypeFor(TypeDefinition[] typesFromAssembly, TypeReferenceUpdateConfig typeReplecement)
+        private static TypeDefinition FindCecilTypeFor(TypeDefinition[] typesFromAssembly, TypeReferenceUpdateConfig typeReplacement)
         {
             // SingleOrDefault throws if more than one type in the assembly matches the source.
-            return typesFromAssembly.SingleOrDefault(candidate => typeReplecement.Source.Matches(candidate.AsReferenceSpec()));
+            return typesFromAssembly.SingleOrDefault(candidate => typeReplacement.Source.Matches(candidate.AsReferenceSpec()));
         }
 
-        private static string ValidateUpdatedTypeBaseType(TypeDefinition type, TypeReferenceUpdateConfig typeReplecement, TypeReferenceSpec[] notAllowedBaseTypes)
+        private static string ValidateUpdatedTypeBaseType(TypeDefinition type, TypeReferenceUpdateConfig typeReplacement, TypeReferenceSpec[] notAllowedBaseTypes)
         {
             var theOriginal = type;
             // Walks the whole inheritance chain, so indirect subclasses of the forbidden bases are
@@ -230,7 +230,7 @@ namespace APIUpdater.ConfigurationValidator
                 var badBase = notAllowedBaseTypes.FirstOrDefault(candidate => candidate.Matches(type.BaseType.AsReferenceSpec()));
                 if (badBase != null)
                 {
-                    var result = $"Type {theOriginal.FullName} inherits (directly or indirectly) from {type.BaseType.FullName} and is configured to be upddated. This is not supported because plugin importer computes the persistent 'fileId' hash based upon the full type name and thus would potentialy break user projects.) (Update Configurantion = {typeReplecement})";
+                    var result = $"Type {theOriginal.FullName} inherits (directly or indirectly) from {type.BaseType.FullName} and is configured to be upddated. This is not supported because plugin importer computes the persistent 'fileId' hash based upon the full type name and thus would potentialy break user projects.) (Update Configurantion = {typeReplacement})";
                     return result;
                 }
 

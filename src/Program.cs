@@ -101,9 +101,9 @@ namespace APIUpdater.ConfigurationValidator
             {
                 return test();
             }
-            catch (Exception excpetion)
+            catch (Exception exception)
             {
-                Console.Error.WriteLine($"{Environment.NewLine}APIUpdater Configuration Validator failed with an exception:{Environment.NewLine}{Environment.NewLine}{excpetion}");
+                Console.Error.WriteLine($"{Environment.NewLine}APIUpdater Configuration Validator failed with an exception:{Environment.NewLine}{Environment.NewLine}{exception}");
                 return false;
             }
         }
