@@ -557,7 +557,7 @@ namespace APIUpdater.ConfigurationValidator
 
         protected static String GenericParametersFromGenericArguments(MethodDefinition methodDefinition, bool checkDeclaringType = true)
         {
-            IEnumerable<GenericParameter> genericParams = methodDefinition.HasGenericParameters ? (IEnumerable<GenericParameter>)methodDefinition.GenericParameters : Array.Empty<GenericParameter>();
+            IEnumerable<GenericParameter> genericParams = methodDefinition.HasGenericParameters ? methodDefinition.GenericParameters : Array.Empty<GenericParameter>();
 
             // When requested, the declaring type's generic parameters follow the method's own.
             if (checkDeclaringType && methodDefinition.DeclaringType.HasGenericParameters)
@@ -740,8 +740,7 @@ namespace APIUpdater.ConfigurationValidator
                 constraintList.Append(" where " + genericParameter.Name + " : " + constraints);
             }
 
-            var s = constraintList.ToString();
-            return s;
+            return constraintList.ToString();
         }
 
         private static bool TryGetNonTypeBasedGenericConstraintsFor(GenericParameter gp, out string constraints)
@@ -770,8 +769,7 @@ namespace APIUpdater.ConfigurationValidator
         {
             if (!t.HasGenericParameters) return string.Empty;
 
-            var result = "<" + string.Join(",", t.GenericParameters.Select(g => g.Name)) + ">";
-            return result;
+            return "<" + string.Join(",", t.GenericParameters.Select(g => g.Name)) + ">";
         }
     }
 }

@@ -230,8 +230,7 @@ namespace APIUpdater.ConfigurationValidator
                 var badBase = notAllowedBaseTypes.FirstOrDefault(candidate => candidate.Matches(type.BaseType.AsReferenceSpec()));
                 if (badBase != null)
                 {
-                    var result = $"Type {theOriginal.FullName} inherits (directly or indirectly) from {type.BaseType.FullName} and is configured to be upddated. This is not supported because plugin importer computes the persistent 'fileId' hash based upon the full type name and thus would potentialy break user projects.) (Update Configurantion = {typeReplacement})";
-                    return result;
+                    return $"Type {theOriginal.FullName} inherits (directly or indirectly) from {type.BaseType.FullName} and is configured to be upddated. This is not supported because plugin importer computes the persistent 'fileId' hash based upon the full type name and thus would potentialy break user projects.) (Update Configurantion = {typeReplacement})";
                 }
 
                 // Resolve can return null when the base type cannot be found; the walk stops there.
